@@ -16,17 +16,17 @@ namespace BradeVan
     /// </summary>
     internal class Panel
     {
-        public enum Model { Unknown, SRP, AP, EFGT, GPS530, Audio, XPDR, G1000, PWS155 }
-        public enum Pers { COM1, COM2, NAV1, NAV2, DistGS, XPDRADF, PFD, MFD, None }
+        public enum Model { Unknown, SRP, AP, EFGT, GPS530, Audio, XPDR, G1000, PWS155, PWS833 }
+        public enum Pers { COM1, COM2, NAV1, NAV2, DistGS, XPDRADF, PFD, MFD, COM1_833, COM2_833, None }
         /// <summary>
         /// Indexed by the numeric value of Model, so its order must match the enum exactly.
         /// </summary>
-        public static List<string> ModelStrings = new List<string>() { "Unknown", "Radio Panel", "Autopilot", "Encoder Board", "PWS530 GPS", "Audio Panel", "PWS320 Transponder", "PWS1000", "PWS155 Dual Radio" };
+        public static List<string> ModelStrings = new List<string>() { "Unknown", "Radio Panel", "Autopilot", "Encoder Board", "PWS530 GPS", "Audio Panel", "PWS320 Transponder", "PWS1000", "PWS155 Dual Radio", "PWS833 Radio" };
         /// <summary>
         /// Indexed by the numeric value of Pers; None has no entry, so the getters check for it
         /// first.
         /// </summary>
-        public static List<string> PersonalityStrings = new List<string>() { "COM Radio 1", "COM Radio 2", "NAV Radio 1", "NAV Radio 2", "Dist/Groundspeed", "XPDR/ADF", "PFD", "MFD" };
+        public static List<string> PersonalityStrings = new List<string>() { "COM Radio 1", "COM Radio 2", "NAV Radio 1", "NAV Radio 2", "Dist/Groundspeed", "XPDR/ADF", "PFD", "MFD", "COM Radio 1 8.33", "COM Radio 2 8.33" };
         public static EventHandler Updated;
         public static List<Panel> panels;
         private string _portName;
@@ -52,7 +52,8 @@ namespace BradeVan
 
         public static List<string> PersonalitiesForPanel(Model p)
         {
-            if (p == Model.SRP || p == Model.PWS155) return new List<string> { "COM Radio 1", "COM Radio 2", "NAV Radio 1", "NAV Radio 2", "Dist/Groundspeed", "XPDR/ADF" };
+            if (p == Model.SRP || p == Model.PWS155) return new List<string> { "COM Radio 1", "COM Radio 2", "NAV Radio 1", "NAV Radio 2", "Dist/Groundspeed", "XPDR/ADF", "COM Radio 1 8.33", "COM Radio 2 8.33" };
+            else if (p == Model.PWS833) return new List<string> { "COM Radio 1 8.33", "COM Radio 2 8.33" };
             else if (p == Model.G1000) return new List<string> { "PFD", "MFD" };
             else return null;
         }
