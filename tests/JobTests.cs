@@ -141,6 +141,146 @@ namespace BradeVan.Tests
             }
         }
 
+        [Fact]
+        public void AutopilotPanel()
+        {
+            Rig.Enter();
+            using (FakePanel ap = new FakePanel("COM5", "id=2"))
+            {
+                Rig.Poke(0x2E80, powerOn);
+                ap.Send("AP", "HDG");
+                Rig.Logged("write 0x07BC 01 00");
+                Rig.Logged("write 0x07C8 01 00");
+                ap.Expect("=L001030010020000");
+                ap.Send("AP");
+                Rig.Logged("write 0x07BC 00 00");
+
+                ap.Send("ALT", "ARM", "UP", "DOWN", "REV", "APR", "NAV", "BARO", "VS");
+                foreach (int control in new[] { 65726, 65799, 66583, 66584, 65728, 65724, 65729 })
+                    Rig.Logged("control " + control + " 0");
+
+                ap.Send("+1");
+                Rig.Logged("write 0x07F2 64 00");
+                ap.Expect("=V  100");
+                ap.Send("+10");
+                Rig.Holds(0x07D4, Hex(1997506u));
+                ap.Expect("=A  100");
+                // The target stays at zero or above.
+                ap.Send("-10", "-10", "+1");
+                Rig.Logged("write 0x07F2 C8 00");
+                Assert.Equal("00 00 00 00", Rig.Peek(0x07D4, 4));
+            }
+        }
+
+        [Fact]
+        public void EncoderBoard()
+        {
+            Rig.Enter();
+            using (FakePanel encoder = new FakePanel("COM5", "PWEFGTv1"))
+            {
+                encoder.Send("-HDG");
+                Rig.Logged("control 65880 0");
+                Thread.Sleep(600);
+                // Calls 1 to 4 of a fast run send one control each, the fifth two.
+                encoder.Send("+HDG", "+HDG", "+HDG", "+HDG", "+HDG");
+                Rig.Logged("control 65879 0", 6);
+            }
+        }
+
+        [Fact]
+        public void Gps()
+        {
+            Rig.Enter();
+            using (FakePanel gps = new FakePanel("COM5", "PWGPSv1"))
+            {
+                gps.Send("VOR");
+                Rig.Logged("control 66448 0");
+                Rig.Reconnect(13);
+                gps.Send("VOR");
+                Rig.Logged("control 32779 0");
+            }
+        }
+
+        [Fact]
+        public void AudioPanel()
+        {
+            Rig.Enter();
+            using (FakePanel audio = new FakePanel("COM5", "PWS6000"))
+            {
+                audio.Send("TX1");
+                Rig.Logged("control 66463 0");
+
+                // RX1 toggles receive-both only while COM1 does not transmit, RX2 only while it
+                // does; TX2 marks that the line before it was handled.
+                Rig.Poke(0x3122, 0x80);
+                audio.Send("RX1", "TX2");
+                Rig.Logged("control 66464 0", 1);
+                Assert.Equal(0, Rig.Count("control 66465 0"));
+                audio.Send("RX2", "TX2");
+                Rig.Logged("control 66464 0", 2);
+                Assert.Equal(1, Rig.Count("control 66465 0"));
+                Rig.Poke(0x3122, 0x00);
+                audio.Send("RX2", "TX2");
+                Rig.Logged("control 66464 0", 3);
+                Assert.Equal(1, Rig.Count("control 66465 0"));
+                audio.Send("RX1");
+                Rig.Logged("control 66465 0", 2);
+
+                Rig.Poke(0x3122, 0x90);
+                Rig.Poke(0x0BB0, 1, 0);
+                Rig.Poke(0x0BEC, BitConverter.GetBytes(16383u));
+                Rig.Poke(0x0BF4, BitConverter.GetBytes(8000u));
+                Rig.Poke(0x2E80, powerOn);
+                audio.Expect("=L10010010010000100010");
+            }
+        }
+
+        [Fact]
+        public void TransponderPanel()
+        {
+            Rig.Enter();
+            using (FakePanel xpdr = new FakePanel("COM5", "PWS320v1"))
+            {
+                Rig.Poke(0x2E80, powerOn);
+                xpdr.Send("XSTBY");
+                Rig.Logged("write 0x0B46 01 00");
+                Rig.Logged("control 1119 0");
+                xpdr.Expect("=L1100");
+                xpdr.Send("XALT", "XIDENT");
+                Rig.Logged("write 0x0B46 04 00");
+                Rig.Logged("control 1120 0");
+                Rig.Logged("control 1122 0");
+                Rig.Logged("control 67314 0");
+                xpdr.Expect("=L1310");
+
+                xpdr.Send("XNUM7", "XNUM0", "XNUM0", "XNUM0");
+                Rig.Holds(0x0354, "00 70");
+                xpdr.Expect("=A  7000");
+                xpdr.Send("XNUM4");
+                Rig.Holds(0x0354, "00 40");
+                Thread.Sleep(5000);
+                Rig.Holds(0x0354, "00 70");
+
+                xpdr.Send("XOFF");
+                Rig.Logged("write 0x0B46 00 00");
+                xpdr.Expect("=A      ");
+            }
+        }
+
+        [Fact]
+        public void G1000()
+        {
+            Rig.Enter();
+            using (FakePanel g1000 = new FakePanel("COM5", "PWS1000v1"))
+            {
+                g1000.Send("navFF");
+                Rig.Logged("control 32792 0");
+                g1000.Panel.Personality = "MFD";
+                g1000.Send("navFF");
+                Rig.Logged("control 32859 0");
+            }
+        }
+
         static string Hex(uint value)
         {
             return BitConverter.ToString(BitConverter.GetBytes(value)).Replace('-', ' ');

@@ -100,7 +100,10 @@ namespace BradeVan.Tests
 
         public static string[] Log()
         {
-            return File.Exists("fsuipc.log") ? File.ReadAllLines("fsuipc.log") : new string[0];
+            if (!File.Exists("fsuipc.log")) return new string[0];
+            // Shared for writing, or Mono refuses the simulator's next log line while this reads.
+            using (FileStream fs = new FileStream("fsuipc.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(fs).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public static int Count(string line)
@@ -188,9 +191,9 @@ namespace BradeVan.Tests
             }, "panel line " + line);
         }
 
-        public bool Saw(string line)
+        public bool Saw(string line, int times = 1)
         {
-            lock (lines) return lines.Contains(line);
+            lock (lines) return lines.Count(l => l == line) >= times;
         }
 
         public void Dispose()
