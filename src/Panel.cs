@@ -491,13 +491,13 @@ namespace BradeVan
 
         public static void Add(Panel p)
         {
-            panels.Add(p);
+            lock (panels) panels.Add(p);
             Save();
         }
 
         public static void Remove(Panel p)
         {
-            panels.Remove(p);
+            lock (panels) panels.Remove(p);
             p.Delete();
             Save();
         }
@@ -512,6 +512,8 @@ namespace BradeVan
         {
             // Model value 0 (Unknown) matches every model, and Pers.None matches every
             // personality.
+            // The simulator loop sends while the window adds and removes panels.
+            lock (panels)
             foreach (Panel p in panels)
             {
                 if ((p.panel == panel || (int)panel == 0) && (p.pers == pers || pers == Pers.None))
