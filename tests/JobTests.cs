@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using BradeVan;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -8,11 +11,36 @@ using Xunit;
 namespace BradeVan.Tests
 {
     /// <summary>
-    /// One test for each job of the program, through Panel and FSX as Main starts them.
+    /// One test for each job of the program, through the main window as Program starts it.
     /// </summary>
     public class JobTests
     {
         static readonly byte[] powerOn = { 1, 0, 0, 0 };
+
+        [Fact]
+        public void MainWindow()
+        {
+            Rig.Enter();
+            using (new FakePanel("COM5", "id=1"))
+                Rig.WaitFor(() => Window() == "Connected to 8 | COM5, Radio Panel, COM Radio 1", "the window's row");
+            Rig.WaitFor(() => Window() == "Connected to 8", "an empty list");
+        }
+
+        /// <summary>
+        /// The window's status line, then the port, status and personality of each row, read on
+        /// the window's own thread.
+        /// </summary>
+        static string Window()
+        {
+            Form main = Application.OpenForms[0];
+            return (string)main.Invoke((Func<string>)(() =>
+            {
+                IEnumerable<string> shown = main.Controls.OfType<Label>().Select(l => l.Text);
+                foreach (ListViewItem row in main.Controls.OfType<ListView>().Single().Items)
+                    shown = shown.Concat(new[] { row.SubItems[0].Text + ", " + row.SubItems[1].Text + ", " + row.SubItems[2].Text });
+                return string.Join(" | ", shown);
+            }));
+        }
 
         [Fact]
         public void PanelsAndTheirConfig()
@@ -38,7 +66,7 @@ namespace BradeVan.Tests
             }
             finally
             {
-                foreach (Panel p in Panel.panels.ToArray()) Panel.Remove(p);
+                Rig.OnWindow(() => { foreach (Panel p in Panel.panels.ToArray()) Panel.Remove(p); });
             }
         }
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using BradeVan;
 using Xunit;
 
@@ -34,10 +35,36 @@ namespace BradeVan.Tests
             if (!started)
             {
                 started = true;
-                Panel.Load();
-                FSX.setup();
+                Start();
             }
             Reconnect(version);
+        }
+
+        /// <summary>
+        /// Runs the main window as Program does, on a thread of its own, and waits until its
+        /// OnLoad has loaded the panels and started the simulator loop.
+        /// </summary>
+        static void Start()
+        {
+            Main main = null;
+            Thread ui = new Thread(() =>
+            {
+                main = new Main();
+                Application.Run(main);
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            WaitFor(() => main != null && main.IsHandleCreated, "the window");
+            // Runs after OnLoad, which the window's thread finishes before it takes messages.
+            main.Invoke((Action)(() => { }));
+        }
+
+        /// <summary>
+        /// Runs on the window's thread, as its Add and Remove buttons do.
+        /// </summary>
+        public static void OnWindow(Action action)
+        {
+            Application.OpenForms[0].Invoke(action);
         }
 
         static void MakeSim(string path, byte version)
@@ -147,7 +174,7 @@ namespace BradeVan.Tests
             this.port = port;
             if (plugged) Plug();
             Panel = new Panel(port);
-            Panel.Add(Panel);
+            Rig.OnWindow(() => Panel.Add(Panel));
             if (!plugged) return;
             Rig.WaitFor(() => Panel.Status == "Open, waiting for ID", "port open");
             if (id == null) return;
@@ -198,7 +225,7 @@ namespace BradeVan.Tests
 
         public void Dispose()
         {
-            Panel.Remove(Panel);
+            Rig.OnWindow(() => Panel.Remove(Panel));
             if (socat != null) socat.Kill();
         }
     }
