@@ -15,8 +15,6 @@ namespace BradeVan.Tests
     /// </summary>
     public class JobTests
     {
-        static readonly byte[] powerOn = { 1, 0, 0, 0 };
-
         [Fact]
         public void MainWindow()
         {
@@ -76,7 +74,7 @@ namespace BradeVan.Tests
             Rig.Enter();
             using (FakePanel radio = new FakePanel("COM5", "id=1"))
             {
-                Rig.Poke(0x2E80, powerOn);
+                Rig.PowerOn();
                 Rig.Poke(0x034E, 0x50, 0x27);
                 radio.Expect("=A127.50");
                 File.Delete("fsuipc.sim");
@@ -95,7 +93,7 @@ namespace BradeVan.Tests
             {
                 Rig.Poke(0x034E, 0x50, 0x27);
                 Rig.Poke(0x05CC, BitConverter.GetBytes(127525000u));
-                Rig.Poke(0x2E80, powerOn);
+                Rig.PowerOn();
                 radio.Expect("=A127.50");
                 radio.Panel.Personality = "COM Radio 1 8.33";
                 radio.Expect("=B27.525");
@@ -147,7 +145,7 @@ namespace BradeVan.Tests
                 Rig.Poke(0x0354, 0x77, 0x12);
                 Rig.Poke(0x034C, 0x45, 0x03);
                 Rig.Poke(0x0356, 0x02, 0x01);
-                Rig.Poke(0x2E80, powerOn);
+                Rig.PowerOn();
                 // The dot shows which value the knob edits; whichever it is, switch moves it.
                 Rig.WaitFor(() => radio.Saw("=A .1277") || radio.Saw("=B .1345"), "dot");
                 bool xpdrFirst = radio.Saw("=A .1277");
@@ -175,7 +173,7 @@ namespace BradeVan.Tests
             Rig.Enter();
             using (FakePanel ap = new FakePanel("COM5", "id=2"))
             {
-                Rig.Poke(0x2E80, powerOn);
+                Rig.PowerOn();
                 ap.Send("AP", "HDG");
                 Rig.Logged("write 0x07BC 01 00");
                 Rig.Logged("write 0x07C8 01 00");
@@ -258,7 +256,7 @@ namespace BradeVan.Tests
                 Rig.Poke(0x0BB0, 1, 0);
                 Rig.Poke(0x0BEC, BitConverter.GetBytes(16383u));
                 Rig.Poke(0x0BF4, BitConverter.GetBytes(8000u));
-                Rig.Poke(0x2E80, powerOn);
+                Rig.PowerOn();
                 audio.Expect("=L10010010010000100010");
             }
         }
@@ -269,7 +267,7 @@ namespace BradeVan.Tests
             Rig.Enter();
             using (FakePanel xpdr = new FakePanel("COM5", "PWS320v1"))
             {
-                Rig.Poke(0x2E80, powerOn);
+                Rig.PowerOn();
                 xpdr.Send("XSTBY");
                 Rig.Logged("write 0x0B46 01 00");
                 Rig.Logged("control 1119 0");

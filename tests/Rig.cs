@@ -106,6 +106,14 @@ namespace BradeVan.Tests
             Thread.Sleep(400);
         }
 
+        /// <summary>
+        /// Turns the avionics power on, without which the loop blanks every panel.
+        /// </summary>
+        public static void PowerOn()
+        {
+            Poke(0x2E80, 1, 0, 0, 0);
+        }
+
         public static string Peek(int address, int length)
         {
             using (FileStream fs = new FileStream("fsuipc.sim", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

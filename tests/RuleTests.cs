@@ -48,7 +48,7 @@ namespace BradeVan.Tests
                 dual.Panel.Personality2 = "NAV Radio 1";
                 Rig.Poke(0x0350, 0x10, 0x10);
                 Rig.Poke(0x311E, 0x50, 0x10);
-                Rig.Poke(0x2E80, 1, 0, 0, 0);
+                Rig.PowerOn();
                 dual.Expect("2=A110.10");
                 dual.Send("2+1");
                 Rig.Holds(0x311E, "55 10");
@@ -66,7 +66,7 @@ namespace BradeVan.Tests
             using (FakePanel radio = new FakePanel("COM5", "id=1"))
             {
                 Rig.Poke(0x034E, 0x50, 0x27);
-                Rig.Poke(0x2E80, 1, 0, 0, 0);
+                Rig.PowerOn();
                 radio.Expect("=A127.50");
                 Thread.Sleep(3000);
                 radio.Expect("=B100.00");
