@@ -84,11 +84,10 @@ namespace BradeVan {
                                     "Menu", "Direct", "Range-", "Range+", "+1", "+10", "-1", "-10",
                                     "B+1", "B+10", "B-1", "B-10"    };
         /// <summary>
-        /// Indexed in parallel with gpsCmd; gpsCmd has 24 entries and only the first 24 of these
-        /// are reachable.
+        /// Indexed in parallel with gpsCmd.
         /// </summary>
         static uint[] gpsEventIDFSX = { 66448, 66372, 66604, 66624, 66605, 66606, 66609, 66629, 66610, 66612, 66623, 66621,
-                                    66622, 66618, 66617, 66615, 66616, 66632, 66630, 66633, 66631, 66627, 66625, 66628, 66626 };
+                                    66622, 66618, 66617, 66615, 66632, 66630, 66633, 66631, 66627, 66625, 66628, 66626 };
         /// <summary>
         /// Parallel to gpsCmd; used instead of the FSX table when the connected version reports 13.
         /// </summary>

@@ -221,6 +221,8 @@ namespace BradeVan.Tests
             {
                 gps.Send("VOR");
                 Rig.Logged("control 66448 0");
+                gps.Send("+1");
+                Rig.Logged("control 66632 0");
                 Rig.Reconnect(13);
                 gps.Send("VOR");
                 Rig.Logged("control 32779 0");
