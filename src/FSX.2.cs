@@ -273,7 +273,7 @@ namespace BradeVan {
             Panel.notify(Panel.Model.SRP,     Panel.Pers.None, "=A      ");
             Panel.notify(Panel.Model.SRP,     Panel.Pers.None, "=B      ");
             Panel.notify(Panel.Model.AP ,     Panel.Pers.None, "=L200000000000000");
-            Panel.notify(Panel.Model.Audio,   Panel.Pers.None, "=L00000000000000");
+            Panel.notify(Panel.Model.Audio,   Panel.Pers.None, "=L00000000000000000000");
             Panel.notify(Panel.Model.XPDR,    Panel.Pers.None, "=L0000");
         }
 

@@ -496,7 +496,7 @@ namespace BradeVan
             Panel.notify(Panel.Model.PWS833, Panel.Pers.None, "2=A      ");
             Panel.notify(Panel.Model.PWS833, Panel.Pers.None, "2=B      ");
             Panel.notify(Panel.Model.AP, Panel.Pers.None, "=L200000000000000");
-            Panel.notify(Panel.Model.Audio, Panel.Pers.None, "=L00000000000000");
+            Panel.notify(Panel.Model.Audio, Panel.Pers.None, "=L00000000000000000000");
             Panel.notify(Panel.Model.XPDR, Panel.Pers.None, "=L0000");
         }
 
