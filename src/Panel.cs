@@ -471,9 +471,9 @@ namespace BradeVan
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software",true);
-                rk = rk.CreateSubKey("AlriVexSim");
-                rk.SetValue("ConfigPath", fname);
+                using (RegistryKey software = Registry.CurrentUser.OpenSubKey("Software",true))
+                using (RegistryKey rk = software.CreateSubKey("AlriVexSim"))
+                    rk.SetValue("ConfigPath", fname);
             }
             catch (Exception e) { Debug.Print("error setting config path registry key: " + e.Message); }
         }
