@@ -202,17 +202,21 @@ namespace BradeVan {
                     Thread.Sleep(5000);
                 }
                 while (FSUIPCConnection.IsOpen) {
-                    try {
-                        FSUIPCConnection.Process();
-                    } catch (Exception e) {
-                        d("FSUIPC Exception: "+e.Message);
-                        // A failed Process skips this cycle without sleeping; the loop continues
-                        // while IsOpen stays true.
-                        continue;
+                    // pushSwitch writes the swap flag under the same lock.
+                    lock (radioSwap) {
+                        try {
+                            FSUIPCConnection.Process();
+                        } catch (Exception e) {
+                            d("FSUIPC Exception: "+e.Message);
+                            // A failed Process closes the connection; the outer loop opens it
+                            // again.
+                            FSUIPCConnection.Close();
+                            continue;
+                        }
+                        // Cleared after each Process so a swap written by pushSwitch is sent once
+                        // and not repeated on later cycles.
+                        radioSwap.Value=0;
                     }
-                    // Cleared after each Process so a swap written by pushSwitch is sent once and
-                    // not repeated on later cycles.
-                    radioSwap.Value=0;
                     if (avionicsPower.Value==1) {
                         bool ping=false;
                         // Pings EFGT and GPS530 panels at most every 5 s rather than every 100 ms
@@ -492,6 +496,7 @@ namespace BradeVan {
 
         public static void pushSwitch(Panel.Model panel, Panel.Pers pers) {
             // Writes the swap flag; the poll loop clears it after the next Process.
+            lock (radioSwap)
             switch (pers) {
                 case Panel.Pers.COM1:   radioSwap.Value=swapCOM1;   break;
                 case Panel.Pers.COM2:   radioSwap.Value=swapCOM2;   break;

@@ -365,21 +365,27 @@ namespace BradeVan
                 }
                 while (FSUIPCConnection.IsOpen)
                 {
-                    try
+                    // pushSwitch writes radioSwap under the same lock, so no swap is cleared
+                    // before a Process has sent it.
+                    lock (radioSwap)
                     {
-                        // Process exchanges all registered offsets. On an exception this cycle's
-                        // display update is skipped, and the loop tries again while IsOpen holds.
-                        FSUIPCConnection.Process();
+                        try
+                        {
+                            // Process exchanges all registered offsets. On an exception the
+                            // connection is closed, and the outer loop opens it again.
+                            FSUIPCConnection.Process();
+                        }
+                        catch (Exception e)
+                        {
+                            d("FSUIPC Exception: " + e.Message);
+                            FSUIPCConnection.Close();
+                            continue;
+                        }
+                        // Clearing the byte after Process turns any swap that pushSwitch wrote
+                        // into a single request: the request goes out on one Process and the
+                        // zero on the next.
+                        radioSwap.Value = 0x00;
                     }
-                    catch (Exception e)
-                    {
-                        d("FSUIPC Exception: " + e.Message);
-                        continue;
-                    }
-                    // Clearing the byte after Process turns any swap that pushSwitch wrote into a
-                    // single request: the request goes out on one Process and the zero on the
-                    // next.
-                    radioSwap.Value = 0x00;
 
                     // Panels are refreshed only while avionicsPower reads 1; any other value
                     // blanks them on every cycle.
@@ -755,6 +761,7 @@ namespace BradeVan
         /// </summary>
         public static void pushSwitch(Panel.Model panel, Panel.Pers pers)
         {
+            lock (radioSwap)
             switch (pers)
             {
                 case Panel.Pers.COM1:

@@ -131,6 +131,11 @@ namespace FSUIPC
             }
         }
 
+        public static void Close()
+        {
+            lock (sync) IsOpen = false;
+        }
+
         /// <summary>
         /// Writes each offset set since the last call, then reads every offset back.
         /// </summary>
