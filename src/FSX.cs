@@ -60,7 +60,7 @@ namespace BradeVan
         private const int navMin = 800;
         private const int navMax = 1700;
         /// <summary>
-        /// Swap-request bits for the radioSwap byte; pushSwitch writes the same values as literals.
+        /// Swap-request bits for the radioSwap byte, as pushSwitch writes them.
         /// </summary>
         private const byte swapCOM1 = 0x08;
         private const byte swapCOM2 = 0x04;
@@ -439,7 +439,7 @@ namespace BradeVan
 
                         // Rounds the target to the nearest 100 ft: an unscaled value of 1524 gives
                         // 1524 × 3.28084 ≈ 5000.0, then 50 × 100 = 5000.
-                        int alt = (int)Math.Round(apAltitude.Value / 65535 * 3.28084 / 100) * 100;
+                        int alt = (int)Math.Round(apAltitude.Value / 65535 * metersToFeet / 100) * 100;
                         Panel.notify(Panel.Model.AP, Panel.Pers.None, "=A" + string.Format("{0,5}", alt));
                         Panel.notify(Panel.Model.AP, Panel.Pers.None, "=V" + string.Format("{0,5}", apVSpeed.Value));
                         Panel.notify(Panel.Model.AP, Panel.Pers.None, "=L" + apLEDs());
@@ -596,8 +596,8 @@ namespace BradeVan
                     return;
                 }
             }
-            bool new1 = (audioRadio.Value & 0x80) > 0;
-            bool new2 = (audioRadio.Value & 0x20) > 0;
+            bool new1 = (audioRadio.Value & txCOM1) > 0;
+            bool new2 = (audioRadio.Value & rxBothCOM) > 0;
             if (cmd == "RX1")
             {
                 if (new1)
@@ -765,22 +765,22 @@ namespace BradeVan
             switch (pers)
             {
                 case Panel.Pers.COM1:
-                    radioSwap.Value = 0x08;
+                    radioSwap.Value = swapCOM1;
                     break;
                 case Panel.Pers.COM2:
-                    radioSwap.Value = 0x04;
+                    radioSwap.Value = swapCOM2;
                     break;
                 case Panel.Pers.COM1_833:
-                    radioSwap.Value = 0x08;
+                    radioSwap.Value = swapCOM1;
                     break;
                 case Panel.Pers.COM2_833:
-                    radioSwap.Value = 0x04;
+                    radioSwap.Value = swapCOM2;
                     break;
                 case Panel.Pers.NAV1:
-                    radioSwap.Value = 0x02;
+                    radioSwap.Value = swapNAV1;
                     break;
                 case Panel.Pers.NAV2:
-                    radioSwap.Value = 0x01;
+                    radioSwap.Value = swapNAV2;
                     break;
                 case Panel.Pers.XPDRADF:
                     dotXPDR = !dotXPDR;
@@ -903,7 +903,7 @@ namespace BradeVan
                             }
                             else
                             {
-                                int val = (int)(apAltitude.Value + 10*delta * 65535 * 0.3047999902464003);
+                                int val = (int)(apAltitude.Value + 10*delta * 65535 * feetToMeters);
                                 if (val < 0) val = 0;
                                 apAltitude.Value = val;
                             }
@@ -969,7 +969,7 @@ namespace BradeVan
             // The target is unscaled with integer division before the current altitude is
             // subtracted; the difference is then taken as meters and converted to feet.
             double diff = apAltitude.Value/65535 - actualAlt.Value;
-            double diffFeet = diff * 3.28084;
+            double diffFeet = diff * metersToFeet;
             if (Math.Abs(diffFeet) > 35)
                 alt = 1;
             LEDpws[0] = apMaster.Value > 0 ? 0 : 1;
@@ -1002,21 +1002,21 @@ namespace BradeVan
             LED[0] = (audioOM.Value > 0) ? 1 : 0;
             LED[1] = (audioMM.Value > 0) ? 1 : 0;
             LED[2] = (audioIM.Value > 0) ? 1 : 0;
-            LED[3] = (audioRadio.Value & (0x20 | 0x80)) > 0 ? 1 : 0;
-            LED[4] = (audioRadio.Value & (0x20 | 0x40)) > 0 ? 1 : 0;
-            LED[6] = (audioRadio.Value & 0x80) > 0 ? 1 : 0;
-            LED[7] = (audioRadio.Value & 0x40) > 0 ? 1 : 0;
-            LED[9] = (audioRadio.Value & 0x10) > 0 ? 1 : 0;
-            LED[10] = (audioRadio.Value & 0x08) > 0 ? 1 : 0;
-            LED[11] = (audioRadio.Value & 0x01) > 0 ? 1 : 0;
-            LED[12] = (audioRadio.Value & 0x04) > 0 ? 1 : 0;
-            LED[13] = (audioRadio.Value & 0x02) > 0 ? 1 : 0;
-            LED[14] = (audioGearNose.Value == 16383) ? 1 : 0;
-            LED[15] = (audioGearLeft.Value == 16383) ? 1 : 0;
-            LED[16] = (audioGearRight.Value == 16383) ? 1 : 0;
-            LED[17] = (audioGearNose.Value == 0 || audioGearNose.Value >= 16383) ? 0 : 1;
-            LED[18] = (audioGearLeft.Value == 0 || audioGearLeft.Value >= 16383) ? 0 : 1;
-            LED[19] = (audioGearRight.Value == 0 || audioGearRight.Value >= 16383) ? 0 : 1;
+            LED[3] = (audioRadio.Value & (rxBothCOM | txCOM1)) > 0 ? 1 : 0;
+            LED[4] = (audioRadio.Value & (rxBothCOM | txCOM2)) > 0 ? 1 : 0;
+            LED[6] = (audioRadio.Value & txCOM1) > 0 ? 1 : 0;
+            LED[7] = (audioRadio.Value & txCOM2) > 0 ? 1 : 0;
+            LED[9] = (audioRadio.Value & rxNAV1) > 0 ? 1 : 0;
+            LED[10] = (audioRadio.Value & rxNAV2) > 0 ? 1 : 0;
+            LED[11] = (audioRadio.Value & rxADF) > 0 ? 1 : 0;
+            LED[12] = (audioRadio.Value & rxMKR) > 0 ? 1 : 0;
+            LED[13] = (audioRadio.Value & rxDME) > 0 ? 1 : 0;
+            LED[14] = (audioGearNose.Value == gearFull) ? 1 : 0;
+            LED[15] = (audioGearLeft.Value == gearFull) ? 1 : 0;
+            LED[16] = (audioGearRight.Value == gearFull) ? 1 : 0;
+            LED[17] = (audioGearNose.Value == 0 || audioGearNose.Value >= gearFull) ? 0 : 1;
+            LED[18] = (audioGearLeft.Value == 0 || audioGearLeft.Value >= gearFull) ? 0 : 1;
+            LED[19] = (audioGearRight.Value == 0 || audioGearRight.Value >= gearFull) ? 0 : 1;
             string LEDs = String.Join("", LED);
            return LEDs;
         }
@@ -1130,14 +1130,14 @@ namespace BradeVan
             switch (delta)
             {
                 case -10:
-                    if (mhz == 118)
-                        mhz = 136;
+                    if (mhz == comMHzMin)
+                        mhz = comMHzMax;
                     else
                         mhz--;
                     break;
                 case 10:
-                    if (mhz == 136)
-                        mhz = 118;
+                    if (mhz == comMHzMax)
+                        mhz = comMHzMin;
                     else
                         mhz++;
                     break;
