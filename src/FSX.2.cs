@@ -158,7 +158,7 @@ namespace BradeVan {
 
         private static string   _status="Not connected";
 
-        private static Thread   t;
+        private static Thread   readerThread;
         public static EventHandler Updated;
         static DateTime lastPing=DateTime.MinValue;
 
@@ -177,9 +177,9 @@ namespace BradeVan {
         }
  
         public static void setup() {
-            t=new Thread(reader);
-            t.IsBackground=true;
-            t.Start();
+            readerThread=new Thread(reader);
+            readerThread.IsBackground=true;
+            readerThread.Start();
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace BradeVan {
         static void reader() {
             while (true) {
                 try {
-                    d("reconnecting");
+                    DebugLog("reconnecting");
                     FSUIPCConnection.Open();
                     string ver=FSUIPCConnection.FlightSimVersionConnected.ToString();
                     // Version 13 is treated as MSFS 2020 and switches GPS event ids to the MSFS
@@ -207,7 +207,7 @@ namespace BradeVan {
                         try {
                             FSUIPCConnection.Process();
                         } catch (Exception e) {
-                            d("FSUIPC Exception: "+e.Message);
+                            DebugLog("FSUIPC Exception: "+e.Message);
                             // A failed Process closes the connection; the outer loop opens it
                             // again.
                             FSUIPCConnection.Close();
@@ -242,8 +242,8 @@ namespace BradeVan {
                         // Offset holds metres times 65536 (divided here by 65535); integer
                         // division drops the fraction before converting to feet, then rounded to
                         // 100 ft. E.g. 1000 m*65535 gives 1000, 3280.84 ft, shown as 3300.
-                        int altt=(int)Math.Round((apAltitude.Value/65535)*metersToFeet/100)*100;
-                        Panel.notify(Panel.Model.AP,Panel.Pers.None,"=A"+string.Format("{0,5}",altt));
+                        int alt=(int)Math.Round((apAltitude.Value/65535)*metersToFeet/100)*100;
+                        Panel.notify(Panel.Model.AP,Panel.Pers.None,"=A"+string.Format("{0,5}",alt));
                         Panel.notify(Panel.Model.AP,Panel.Pers.None,"=V"+string.Format("{0,5}",apVSpeed.Value));
                         Panel.notify(Panel.Model.AP,Panel.Pers.None,"=L"+apLEDs());
                         if (ping) {
@@ -312,7 +312,7 @@ namespace BradeVan {
                     if (msfs) {
                         eventid=gpsEventIDMSFS[i];
                     }
-                    d(cmd + " = " + eventid);
+                    DebugLog(cmd + " = " + eventid);
                     // Only the ±1 knob commands accelerate; this also matches "+10", "-10" and the
                     // B variants because they contain "+1" or "-1".
                     if (cmd.Contains("+1") || cmd.Contains("-1")) 
@@ -339,7 +339,7 @@ namespace BradeVan {
                     if (mfd && val>0 && val<33000) val+=mfdOffset;
                     // The second number is the offset from 32768, the base of the custom event
                     // range.
-                    d(cmd + " = " + val + " = "+(val-32768));
+                    DebugLog(cmd + " = " + val + " = "+(val-32768));
                     if (cmd.EndsWith("-")||cmd.EndsWith("+"))
                         accelEvent(val);
                     else pushEvent(val);
@@ -356,7 +356,7 @@ namespace BradeVan {
         public static void audioParse(string cmd) {
             for (int i=0;i<audioCmd.Length;i++) {
                 if (audioCmd[i]==cmd) {
-                    d(cmd + " = " + audioEventID[i]);
+                    DebugLog(cmd + " = " + audioEventID[i]);
                     // No audioCmd entry starts with "+1" or "-1", so these always go through
                     // pushEvent.
                     if (cmd.StartsWith("+1") || cmd.StartsWith("-1"))
@@ -365,15 +365,15 @@ namespace BradeVan {
                     return;
                 }
             }
-            // rx1 is read from the COM1 transmit bit; RX1/RX2 only toggle COM receive-both when
-            // the transmit selection does not already match. rxBoth is read but not used.
-            bool rx1=((audioRadio.Value&txCOM1)>0);
+            // RX1/RX2 only toggle COM receive-both when the transmit selection does not already
+            // match. rxBoth is read but not used.
+            bool com1Transmits=((audioRadio.Value&txCOM1)>0);
             bool rxBoth=((audioRadio.Value&rxBothCOM)>0);
             if (cmd=="RX1") {
-                if (rx1) return;
+                if (com1Transmits) return;
                 pushEvent(eventCOMRXBothToggle);
             } else if (cmd=="RX2") {
-                if (!rx1) return;
+                if (!com1Transmits) return;
                 pushEvent(eventCOMRXBothToggle);
             }
         }
@@ -482,7 +482,7 @@ namespace BradeVan {
         /// </summary>
         private static void debounceEvent(uint evid) {
             if (debounceEv==evid) if ((DateTime.Now-debounceTime).TotalSeconds<0.2) {
-                d("ignored bounce on "+evid);
+                DebugLog("ignored bounce on "+evid);
                 return;
             }
             debounceEv=evid;
@@ -504,7 +504,7 @@ namespace BradeVan {
                 case Panel.Pers.NAV2:   radioSwap.Value=swapNAV2;   break;
                 case Panel.Pers.XPDRADF:dotXPDR=!dotXPDR;   break;
                 default:
-                    d("unknown SRP personality in pushSwitch: "+pers);
+                    DebugLog("unknown SRP personality in pushSwitch: "+pers);
                     break;
             }
         }
@@ -513,7 +513,7 @@ namespace BradeVan {
                 case Panel.Model.GPS530:
                     break;
                 default:
-                    d("unknown panel in pushSwitchB: "+panel);
+                    DebugLog("unknown panel in pushSwitchB: "+panel);
                     break;
             }
         }
@@ -558,7 +558,7 @@ namespace BradeVan {
                 case "VS":
                     break;
                 default:
-                    d("unknown apToggle switch: "+sw);
+                    DebugLog("unknown apToggle switch: "+sw);
                     break;
             }
         }
@@ -602,7 +602,7 @@ namespace BradeVan {
                         case Panel.Model.GPS530:
                             break;
                         default:
-                            d("unknown panel in knobDelta: "+panel);
+                            DebugLog("unknown panel in knobDelta: "+panel);
                             break;
                     }
                     break;
@@ -853,7 +853,7 @@ namespace BradeVan {
         }
 
 
-        private static void d(string msg) {
+        private static void DebugLog(string msg) {
             Debug.Print("FSX: "+msg);
         }
 

@@ -19,7 +19,7 @@ namespace BradeVan
 		/// <summary>
 		/// Reader thread created by setup; it runs reader for the life of the process.
 		/// </summary>
-		private static System.Threading.Thread t;
+		private static System.Threading.Thread readerThread;
 
         /// <summary>
         /// Bits of the audioRadio byte as audioLEDs decodes them: transmit COM1 and COM2, receive
@@ -322,9 +322,9 @@ namespace BradeVan
         /// </summary>
         public static void setup()
         {
-            t = new System.Threading.Thread(reader);
-            t.IsBackground = true;
-            t.Start();
+            readerThread = new System.Threading.Thread(reader);
+            readerThread.IsBackground = true;
+            readerThread.Start();
         }
 
         /// <summary>
@@ -338,7 +338,7 @@ namespace BradeVan
             {
                 try
                 {
-                    d("reconnecting");
+                    DebugLog("reconnecting");
                     FSUIPCConnection.Open();
                     string v =
                         FSUIPCConnection.FlightSimVersionConnected.ToString();
@@ -377,7 +377,7 @@ namespace BradeVan
                         }
                         catch (Exception e)
                         {
-                            d("FSUIPC Exception: " + e.Message);
+                            DebugLog("FSUIPC Exception: " + e.Message);
                             FSUIPCConnection.Close();
                             continue;
                         }
@@ -540,7 +540,7 @@ namespace BradeVan
                     {
                         id = gpsEventIDMSFS[i];
                     }
-                    d(cmd + " = " + id);
+                    DebugLog(cmd + " = " + id);
                     if (cmd.Contains("+1") || cmd.Contains("-1"))
                         accelEvent(id);
                     else
@@ -566,7 +566,7 @@ namespace BradeVan
                         if (id > 0 && id < 33000)
                             id = id + mfdOffset;
                     }
-                    d(cmd + " = " + id + " = "+ (id-0x8000));
+                    DebugLog(cmd + " = " + id + " = "+ (id-0x8000));
                     // Knob names ending in + or - go through accelEvent, so fast turns send extra
                     // steps.
                     if (cmd.EndsWith("-") || cmd.EndsWith("+"))
@@ -588,7 +588,7 @@ namespace BradeVan
             {
                 if (audioCmd[i] == cmd)
                 {
-                    d(cmd + " = " + audioEventID[i]);
+                    DebugLog(cmd + " = " + audioEventID[i]);
                     if (cmd.StartsWith("+1") || cmd.StartsWith("-1"))
                         accelEvent(audioEventID[i]);
                     else
@@ -596,17 +596,17 @@ namespace BradeVan
                     return;
                 }
             }
-            bool new1 = (audioRadio.Value & txCOM1) > 0;
+            bool com1Transmits = (audioRadio.Value & txCOM1) > 0;
             bool new2 = (audioRadio.Value & rxBothCOM) > 0;
             if (cmd == "RX1")
             {
-                if (new1)
+                if (com1Transmits)
                     return;
                 pushEvent(eventCOMRXBothToggle);
             }
             else if (cmd == "RX2")
             {
-                if (!new1)
+                if (!com1Transmits)
                     return;
                 pushEvent(eventCOMRXBothToggle);
             }
@@ -746,7 +746,7 @@ namespace BradeVan
                 // dupe
                 if ((DateTime.Now - debounceTime).TotalSeconds < 0.2)
                 {
-                    d("ignored bounce on " + evid);
+                    DebugLog("ignored bounce on " + evid);
                     return;
                 }
             }
@@ -786,7 +786,7 @@ namespace BradeVan
                     dotXPDR = !dotXPDR;
                     break;
                 default:
-                    d("unknown SRP personality in pushSwitch: " + pers);
+                    DebugLog("unknown SRP personality in pushSwitch: " + pers);
                     break;
             }
             return;
@@ -802,7 +802,7 @@ namespace BradeVan
                 case Panel.Model.GPS530:
                     break;
                 default:
-                    d("unknown panel in pushSwitchB: " + panel);
+                    DebugLog("unknown panel in pushSwitchB: " + panel);
                     break;
             }
             return;
@@ -851,7 +851,7 @@ namespace BradeVan
                 case "VS":
                     break;
                 default:
-                    d("unknown apToggle switch: " + sw);
+                    DebugLog("unknown apToggle switch: " + sw);
                     break;
 
             }
@@ -921,7 +921,7 @@ namespace BradeVan
                             }
                             return;
                     }
-                    d("unknown panel in knobDelta: " + panel);
+                    DebugLog("unknown panel in knobDelta: " + panel);
                     break;
             }
             return;
@@ -1277,7 +1277,7 @@ namespace BradeVan
         /// Debug-only log: Debug.Print calls are left out of builds compiled without the DEBUG
         /// symbol.
         /// </summary>
-        static void d(string msg)
+        static void DebugLog(string msg)
         {
             System.Diagnostics.Debug.Print("FSX: " + msg);
         }

@@ -39,7 +39,7 @@ namespace BradeVan
         private ConcurrentQueue<string> txQ = new ConcurrentQueue<string>();
         private string _status = "Waiting...";
         bool abort;
-        bool id = false;
+        bool identified = false;
 
         /// <summary>
         /// Last value and send time per key for keyed "=" messages, so unchanged values are not
@@ -72,14 +72,14 @@ namespace BradeVan
         }
 
         /// <summary>
-        /// Only the first ID line after a port open takes effect; open() clears id so a reconnected
-        /// panel identifies itself again.
+        /// Only the first ID line after a port open takes effect; open() clears identified so a
+        /// reconnected panel identifies itself again.
         /// </summary>
         void panelID(Model pa)
         {
-            if (!id)
+            if (!identified)
             {
-                id = true;
+                identified = true;
                 DebugLog("Panel IDd as " + pa);
                 panel = pa;
                 Status = panelName(panel);
@@ -178,8 +178,8 @@ namespace BradeVan
                             case Model.EFGT:
                                 // The first character is the sign and the appended "1" gives a
                                 // unit step, e.g. "+A" gives +1 and "-A" gives -1.
-                                int w = Convert.ToInt32(rx.Substring(0, 1) + "1");
-                                FSX.efgtStep(rx.Substring(1), w);
+                                int step = Convert.ToInt32(rx.Substring(0, 1) + "1");
+                                FSX.efgtStep(rx.Substring(1), step);
                                 break;
                             case Model.GPS530:
                                 FSX.gpsParse(rx); break;
@@ -249,7 +249,7 @@ namespace BradeVan
 
             try {
                 sp.Close();
-                id = false;
+                identified = false;
             }
             catch { }
         }
@@ -275,7 +275,7 @@ namespace BradeVan
             sp = new SerialPort(portName, 115200);
             sp.Open();
             DebugLog("opened serial port");
-            id = false;
+            identified = false;
             Status = "Open, waiting for ID";
             sp.DtrEnable = true;
             sp.NewLine = "\r";
