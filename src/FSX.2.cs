@@ -366,9 +366,8 @@ namespace BradeVan {
                 }
             }
             // RX1/RX2 only toggle COM receive-both when the transmit selection does not already
-            // match. rxBoth is read but not used.
+            // match.
             bool com1Transmits=((audioRadio.Value&txCOM1)>0);
-            bool rxBoth=((audioRadio.Value&rxBothCOM)>0);
             if (cmd=="RX1") {
                 if (com1Transmits) return;
                 pushEvent(eventCOMRXBothToggle);
@@ -422,7 +421,7 @@ namespace BradeVan {
                 // 0x1200 after the second press.
                 int shift=4*(3-xpdrDigits);
                 ushort mask=(ushort)(0xF<<shift);
-                xpdrEntry=(ushort)(xpdrEntry&(~((int)mask)));
+                xpdrEntry=(ushort)(xpdrEntry&~mask);
                 xpdrEntry=(ushort)(xpdrEntry|(val<<shift));
                 xpdrSet.Value=xpdrEntry;
                 xpdrDigits++;
@@ -658,8 +657,7 @@ namespace BradeVan {
                 if (led[i]<0) led[i]=0;
                 if (led[i]>9) led[i]=9;
             }
-            string ledString=string.Join<int>("",led);
-            return ledString;
+            return string.Join<int>("",led);
         }
 
 
@@ -688,8 +686,7 @@ namespace BradeVan {
             led[18]=(audioGearLeft.Value <gearFull && audioGearLeft.Value !=0 ) ? 1 : 0;
             led[19]=(audioGearRight.Value<gearFull && audioGearRight.Value!=0 ) ? 1 : 0;
 
-            string ledString=string.Join<int>("",led);
-            return ledString;
+            return string.Join<int>("",led);
         }
 
 

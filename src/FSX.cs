@@ -597,7 +597,6 @@ namespace BradeVan
                 }
             }
             bool com1Transmits = (audioRadio.Value & txCOM1) > 0;
-            bool new2 = (audioRadio.Value & rxBothCOM) > 0;
             if (cmd == "RX1")
             {
                 if (com1Transmits)
@@ -986,8 +985,7 @@ namespace BradeVan
                 if (LEDpws[i] > 9)
                     LEDpws[i] = 9;
             }
-            string LED = String.Join("", LEDpws);
-            return LED;
+            return String.Join("", LEDpws);
         }
 
         /// <summary>
@@ -1017,8 +1015,7 @@ namespace BradeVan
             LED[17] = (audioGearNose.Value == 0 || audioGearNose.Value >= gearFull) ? 0 : 1;
             LED[18] = (audioGearLeft.Value == 0 || audioGearLeft.Value >= gearFull) ? 0 : 1;
             LED[19] = (audioGearRight.Value == 0 || audioGearRight.Value >= gearFull) ? 0 : 1;
-            string LEDs = String.Join("", LED);
-           return LEDs;
+            return String.Join("", LED);
         }
 
         /// <summary>
@@ -1036,7 +1033,7 @@ namespace BradeVan
         /// </summary>
         static int fromBCD(ushort v)
         {
-            return (int)((v & 0xf) + 10 * ((v & 0xf0) >> 4) + 100 * ((v & 0xf00) >> 8) + 1000 * ((v & 0xf000) >> 12));
+            return (v & 0xf) + 10 * ((v & 0xf0) >> 4) + 100 * ((v & 0xf00) >> 8) + 1000 * ((v & 0xf000) >> 12);
         }
 
         /// <summary>

@@ -385,8 +385,7 @@ namespace BradeVan
             {
                 // An unknown name gives IndexOf -1, stored as (Pers)(-1), which matches no
                 // personality when messages are routed.
-                int i = PersonalityStrings.IndexOf(value);
-                Pers p = (Pers)i;
+                Pers p = (Pers)PersonalityStrings.IndexOf(value);
                 if (pers != p)
                 {
                     DebugLog(_portName + " updating pers " + pers + " -> " + p);
@@ -411,8 +410,7 @@ namespace BradeVan
 
             set
             {
-                int i = PersonalityStrings.IndexOf(value);
-                Pers p = (Pers)i;
+                Pers p = (Pers)PersonalityStrings.IndexOf(value);
                 if (pers2 != p)
                 {
                     DebugLog(_portName + " updating pers2 " + pers2 + " -> " + p);
@@ -510,20 +508,19 @@ namespace BradeVan
         /// <param name="msg">message; a leading '=' marks a keyed value</param>
         public static void notify(Model panel, Pers pers, string msg)
         {
-            // Model value 0 (Unknown) matches every model, and Pers.None matches every
-            // personality.
+            // Model.Unknown matches every model, and Pers.None matches every personality.
             // The simulator loop sends while the window adds and removes panels.
             lock (panels)
             foreach (Panel p in panels)
             {
-                if ((p.panel == panel || (int)panel == 0) && (p.pers == pers || pers == Pers.None))
+                if ((p.panel == panel || panel == Model.Unknown) && (p.pers == pers || pers == Pers.None))
                 {
                     p.notify(msg);
                 }
 
                 // Panels without a second personality have pers2 = None, so they only get this
                 // when the message itself uses None.
-                if ((p.panel == panel || (int)panel == 0) && (p.pers2 == pers || pers == Pers.None))
+                if ((p.panel == panel || panel == Model.Unknown) && (p.pers2 == pers || pers == Pers.None))
                 {
                     p.notify2(msg);
                 }
